@@ -1,0 +1,61 @@
+namespace proxy
+{
+    using System;
+    using System.Threading;
+
+    internal class Program
+    {
+        static M1STB receiver_object;
+
+        private static void get_data_and_relaunch(object state_info)
+        {
+            try
+            {
+                receiver_object.get_data();
+            }
+            finally
+            {
+                GC.Collect();
+                // Requeues itself even after an exception, keeping a fixed number of accept loops
+                // alive.
+                ThreadPool.QueueUserWorkItem(get_data_and_relaunch);
+            }
+        }
+
+        private static int main_worker()
+        {
+            var num_cores = 8;
+            // Caps the pool so at most eight clients are served at once, one per queued worker.
+            ThreadPool.SetMaxThreads(num_cores, num_cores);
+            receiver_object = new M1STB();
+
+            for (var i = 0; i < num_cores; i++)
+            {
+                ThreadPool.QueueUserWorkItem(get_data_and_relaunch);
+            }
+
+            Thread.Sleep(-1);
+            return 0;
+        }
+
+        private static int Main(string[] args)
+        {
+            try
+            {
+                return main_worker();
+            }
+
+            catch (BluetoothInitializationException)
+            {
+                // Waits before exiting with 1 when Bluetooth is unavailable.
+                Thread.Sleep(15000);
+            }
+
+            catch
+            {
+            }
+
+            return 1;
+        }
+    }
+}
