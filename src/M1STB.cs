@@ -16,7 +16,10 @@ namespace proxy
 
         public M1STB()
         {
-            var radio = BluetoothRadio.PrimaryRadio;
+            BluetoothRadio radio = null;
+
+            // The package reports a missing radio (or no BlueZ to ask) by throwing, not with null.
+            try { radio = BluetoothRadio.Default; } catch (PlatformNotSupportedException) { } catch (AggregateException) { }
 
             if (radio == null)
             {
@@ -78,7 +81,7 @@ namespace proxy
         )
         {
             // Incoming text is split on newlines; a chunk may end mid-message, so fragments are
-            // glued onto the pending first entry.
+            // glued onto the pending last entry.
             var fsep = '\n';
 
             if (local.Length == 0)
@@ -103,7 +106,7 @@ namespace proxy
 
             // The first piece continues whatever partial message is already pending, e.g. "Conn"
             // then "ectBlue\n" gives "ConnectBlue".
-            packets[0] += first_element;
+            packets[packets.Count - 1] += first_element;
 
             foreach (var t in other_elements)
             {
