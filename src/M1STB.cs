@@ -145,8 +145,10 @@ namespace proxy
             }
 
             // Reads at most 8 bytes at a time, so most messages arrive over several reads and rely
-            // on the joining in feed_packets.
+            // on the joining in feed_packets; the decoder keeps a character split over two reads.
             var buffer = new byte[8];
+            var decoder = System.Text.Encoding.Default.GetDecoder();
+            var chars = new char[System.Text.Encoding.Default.GetMaxCharCount(buffer.Length)];
             int size_of_rx;
             string disconnect_string = "";
             var pending_packets = new List<string>();
@@ -155,7 +157,7 @@ namespace proxy
             while ((size_of_rx = current_stream.Read(buffer, 0, buffer.Length)) > 0)
             {
                 var buffer_slice = buffer.Take(size_of_rx).ToArray();
-                string local_string = System.Text.Encoding.Default.GetString(buffer_slice);
+                string local_string = new string(chars, 0, decoder.GetChars(buffer_slice, 0, size_of_rx, chars, 0));
 
                 if (feed_packets(
                     local_string,

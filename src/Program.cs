@@ -13,11 +13,15 @@ namespace proxy
             {
                 receiver_object.get_data();
             }
+            catch (System.IO.IOException)
+            {
+                // A client that drops abruptly makes its read throw; only that client is lost.
+            }
             finally
             {
                 GC.Collect();
-                // Requeues itself even after an exception, keeping a fixed number of accept loops
-                // alive.
+                // Requeues itself even after a client's I/O error, keeping a fixed number of accept
+                // loops alive.
                 ThreadPool.QueueUserWorkItem(get_data_and_relaunch);
             }
         }

@@ -84,13 +84,14 @@ namespace proxy.tests
             using var proxy = new Proxy();
             using (var client = proxy.connect())
             {
-                // Two messages in one write, an empty line among them, then one split over two writes.
-                send(client, "ConnectBlue 1\nhello world\n\nlast one\n");
+                // Two messages in one write, an empty line among them and an é over the 8-byte reads'
+                // border, then one split over two writes.
+                send(client, "ConnectBlue 1\nhéllo world\n\nlast one\n");
                 send(client, "Disconnect");
                 send(client, "Blue 1\n");
             }
 
-            proxy.expect("13[ConnectBlue 1]", "11[hello world]", "8[last one]", "16[DisconnectBlue 1]");
+            proxy.expect("13[ConnectBlue 1]", "11[héllo world]", "8[last one]", "16[DisconnectBlue 1]");
         }
 
         [Fact]
@@ -109,6 +110,15 @@ namespace proxy.tests
             }
             proxy.expect("13[ConnectBlue Y]", "16[DisconnectBlue Y]");
             Assert.Null(proxy.next_line(TimeSpan.FromSeconds(1)));
+
+            // A client that drops abruptly costs only itself, not the program.
+            using (var client = proxy.connect())
+            {
+                send(client, "ConnectBlue Z\n");
+                client.Socket.Close(0);
+            }
+            proxy.expect("13[ConnectBlue Z]");
+            Assert.False(proxy.process.WaitForExit(1000));
 
             using (var client = proxy.connect())
             {
