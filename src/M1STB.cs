@@ -156,8 +156,7 @@ namespace proxy
 
             while ((size_of_rx = current_stream.Read(buffer, 0, buffer.Length)) > 0)
             {
-                var buffer_slice = buffer.Take(size_of_rx).ToArray();
-                string local_string = new string(chars, 0, decoder.GetChars(buffer_slice, 0, size_of_rx, chars, 0));
+                string local_string = new string(chars, 0, decoder.GetChars(buffer, 0, size_of_rx, chars, 0));
 
                 if (feed_packets(
                     local_string,
