@@ -28,12 +28,12 @@ namespace proxy
 
         private static int main_worker()
         {
-            var num_cores = 8;
+            var number_of_workers = 8;
             // Caps the pool so at most eight clients are served at once, one per queued worker.
-            ThreadPool.SetMaxThreads(num_cores, num_cores);
+            ThreadPool.SetMaxThreads(number_of_workers, number_of_workers);
             receiver_object = new M1STB();
 
-            for (var i = 0; i < num_cores; i++)
+            for (var i = 0; i < number_of_workers; i++)
             {
                 ThreadPool.QueueUserWorkItem(get_data_and_relaunch);
             }
